@@ -564,7 +564,7 @@ namespace Hafvisir
                 z.Set(Fleet.EndKey, (int)end);
                 z.Set(Fleet.DestNameKey, destination ?? "");
                 z.Set(Fleet.ChargeKey, charge);
-                z.Set(Fleet.StateKey, (int)VoyageState.Outbound);
+                z.Set(Fleet.StateKey, (int)VoyageState.Underway);
             });
             Net.Notice(sender, problem ?? Fleet.ShipName(zdo) + " departed");
         }
@@ -601,7 +601,7 @@ namespace Hafvisir
                 z.Set(Fleet.StopAtKey, tow.Length);
                 z.Set(Fleet.EndKey, (int)VoyageState.None);
                 z.Set(Fleet.ChargeKey, "");
-                z.Set(Fleet.StateKey, (int)VoyageState.Towing);
+                z.Set(Fleet.StateKey, (int)VoyageState.Towed);
             });
             Net.Notice(sender, "Recovery started for " + Fleet.ShipName(zdo));
         }
