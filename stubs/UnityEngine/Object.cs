@@ -9,6 +9,9 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
 
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+
     public class Object
     {
         private static int _nextId;
@@ -84,8 +87,12 @@ namespace UnityEngine
                 list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
             }
             // The engine's own bookkeeping is not copied: the copy gets its own object, parent and children.
+            // Of a script's fields only the serialized ones are copied (public or [SerializeField], not readonly);
+            // the engine's own components keep all their state.
             return Fields[type] = list.Where(f => f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(MonoBehaviour)
-                && !(f.DeclaringType == typeof(Transform) && (f.Name == "_parent" || f.Name == "_children"))).ToArray();
+                && !(f.DeclaringType == typeof(Transform) && (f.Name == "_parent" || f.Name == "_children"))
+                && (f.DeclaringType.Assembly == typeof(Object).Assembly
+                    || ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && !f.IsNotSerialized))).ToArray();
         }
 
         internal static void CopyFields(object from, object to, Dictionary<object, object> map)

@@ -77,6 +77,8 @@ namespace UnityEngine
 
     public class Shader : Object { }
 
+    public class Camera : Behaviour { }
+
     public class Material : Object
     {
         private readonly Dictionary<string, object> _values = new();
@@ -170,6 +172,8 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public AnimatorCullingMode cullingMode;
+        public bool fireEvents = true;
+        public bool applyRootMotion;
     }
 
     public class ParticleSystem : Component
