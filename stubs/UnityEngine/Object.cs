@@ -42,6 +42,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
+            if (original is Material material) return (T)(Object)new Material(material);
             GameObject source = original is Component c ? c.gameObject : original as GameObject;
             var map = new Dictionary<object, object>();
             Cloning.Busy = true;
@@ -64,7 +65,11 @@ namespace UnityEngine
             else if (obj != null) obj._destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target is Component c ? c.gameObject : target as GameObject;
+            if (go != null) Scene.Kept.Add(go.transform.root.gameObject);
+        }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
         {
@@ -127,6 +132,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Roots = new();
         internal static readonly List<Object> Doomed = new();
+        internal static readonly HashSet<GameObject> Kept = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
         internal static MethodInfo Message(Type type, string name)
@@ -169,10 +175,10 @@ namespace UnityEngine
             }
         }
 
-        /// Destroys every object of the scene, as loading another scene does.
+        /// Destroys every object of the scene but those kept across loads, as loading another scene does.
         public static void Clear()
         {
-            foreach (GameObject root in Roots.ToArray()) Object.DestroyImmediate(root);
+            foreach (GameObject root in Roots.ToArray()) { if (!Kept.Contains(root)) Object.DestroyImmediate(root); }
             EndFrame();
         }
     }

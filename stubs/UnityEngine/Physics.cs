@@ -134,6 +134,12 @@ namespace UnityEngine
     {
         private static readonly bool[,] Ignored = new bool[32, 32];
 
+        /// Moves every awake body on by one step.
+        public static void Simulate(float step)
+        {
+            foreach (Rigidbody body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None)) body.Integrate(step);
+        }
+
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
         {
             Ignored[layer1, layer2] = Ignored[layer2, layer1] = ignore;
