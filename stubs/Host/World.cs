@@ -34,7 +34,6 @@ namespace Host
             ZNet.m_worldName = Name;
             WorldGenerator.Initialize(Seed);
             if (_records == null) new ZDOMan(); else ZDOMan.instance = _records;
-            new ZRoutedRpc(true);
             new GameObject("ZNet").AddComponent<ZNet>();
             new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
 
