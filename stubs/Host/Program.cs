@@ -121,6 +121,9 @@ namespace Host
 
         private static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
+        /// A name typed with spaces (or `_` for them): the words after the command, less the last `numbers` ones.
+        private static string Words(string[] w, int numbers) => string.Join(" ", w.Skip(1).Take(w.Length - 1 - numbers));
+
         private static void Say(string text) => System.Console.WriteLine(text);
 
         private static void Run(string line)
@@ -147,9 +150,9 @@ namespace Host
                 case "release": player.StopShipControl(); Frame(); return;
                 case "steer": player.Steer(F(w[1]), F(w[2])); Frame(); Frame(); return;
                 case "goto": Goto(F(w[1]), F(w[2])); return;
-                case "give": Add(player.GetInventory(), w[1], int.Parse(w[2])); Frame(); return;
-                case "stow": Stow(w[1], int.Parse(w[2])); Frame(); return;
-                case "build": Build(w[1], F(w[2]), F(w[3])); Frame(); return;
+                case "give": Add(player.GetInventory(), Words(w, 1), int.Parse(w[^1])); Frame(); return;
+                case "stow": Stow(Words(w, 1), int.Parse(w[^1])); Frame(); return;
+                case "build": Build(Words(w, 2), F(w[^2]), F(w[^1])); Frame(); return;
                 case "buy": StoreGui.instance.Buy(rest); Frame(); return;
                 case "spawn": Spawn(w[1], F(w[2]), F(w[3]), w.Length > 4 ? F(w[4]) : 0f); Frame(); return;
                 case "hit": Hit(w[1], F(w[2])); Frame(); return;
@@ -227,7 +230,9 @@ namespace Host
 
         private static void Add(Inventory inventory, string item, int count)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+            // By prefab name, or by the English name the game shows.
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(item) ?? ObjectDB.instance.m_items.FirstOrDefault(i => i != null
+                && string.Equals(Localization.instance.Localize(i.GetComponent<ItemDrop>().m_itemData.m_shared.m_name), item.Replace('_', ' '), StringComparison.OrdinalIgnoreCase));
             if (prefab == null || inventory == null) { Say("No such item or nowhere to put it: " + item); return; }
             if (!inventory.AddItem(prefab, count)) Say("No room for " + count + " " + item);
         }
@@ -253,8 +258,13 @@ namespace Host
             Player player = Player.m_localPlayer;
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             GameObject prefab = table.m_pieces.FirstOrDefault(p => p != null && (p.name == name
-                || Localization.instance.Localize(p.GetComponent<Piece>().m_name) == name.Replace('_', ' ')));
-            if (prefab == null) { Say("The hammer has no piece called " + name); return; }
+                || string.Equals(Localization.instance.Localize(p.GetComponent<Piece>().m_name), name.Replace('_', ' '), StringComparison.OrdinalIgnoreCase)));
+            if (prefab == null)
+            {
+                Say("The hammer has no piece called " + name + "; its pieces: "
+                    + string.Join(", ", table.m_pieces.Where(p => p != null).Select(p => Localization.instance.Localize(p.GetComponent<Piece>().m_name))));
+                return;
+            }
             Piece piece = prefab.GetComponent<Piece>();
             Inventory inventory = player.GetInventory();
             foreach (Piece.Requirement need in piece.m_resources)
@@ -305,7 +315,9 @@ namespace Host
                 }
                 else if (graphic.GetComponent<Button>() is Button button)
                 {
-                    Say("Button: " + Label(button) + (button.interactable ? "" : " (disabled)"));
+                    // Other texts on the button (a ware's price) follow its label.
+                    string more = string.Concat(button.GetComponentsInChildren<TMP_Text>().Skip(1).Select(t => " " + t.GetParsedText()));
+                    Say("Button: " + Label(button) + more + (button.interactable ? "" : " (disabled)"));
                 }
                 else if (!(graphic is Image) && !(graphic is RawImage))
                 {
@@ -321,6 +333,7 @@ namespace Host
             Ship standing = player.GetStandingOnShip();
             Say("Player at " + player.transform.position + (standing != null ? " on " + standing.name : "")
                 + (player.GetControlledShip() != null ? " at the rudder" : ""));
+            Say("Inventory: " + Stock(player.GetInventory(), true) + "; map explore radius " + Minimap.instance?.m_exploreRadius);
             foreach (ZDO zdo in ZDOMan.instance.GetAllZDOs())
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
@@ -333,11 +346,19 @@ namespace Host
                 byte[] items = zdo.GetByteArray(ZDOVars.s_items);
                 if (view != null) hold = view.GetComponentInChildren<Container>().GetInventory();
                 else if (items != null && items.Length > 0) hold.Load(new ZPackage(items));
-                string storage = string.Join(", ", hold.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
-                    .Select(g => g.Key + " x" + g.Sum(i => i.m_stack)));
+                string storage = Stock(hold, false);
                 Say("Ship " + prefab.name + " " + zdo.m_uid + " at " + at + " heading " + heading.ToString("0") + " speed "
-                    + speed.ToString("0.0") + (view == null ? " (not loaded)" : "") + " storage: " + (storage.Length > 0 ? storage : "empty"));
+                    + speed.ToString("0.0") + (view == null ? " (not loaded)" : "") + " storage: " + storage);
             }
+        }
+
+        /// Items by their English name and count; with their descriptions where they have one.
+        private static string Stock(Inventory inventory, bool described)
+        {
+            string stock = string.Join(", ", inventory.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
+                .Select(g => g.Key + " x" + g.Sum(i => i.m_stack) + (described && g.First().m_shared.m_description.Length > 0
+                    ? " (" + Localization.instance.Localize(g.First().m_shared.m_description) + ")" : "")));
+            return stock.Length > 0 ? stock : "empty";
         }
     }
 }

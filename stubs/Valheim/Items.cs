@@ -274,8 +274,8 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
 }
 
-/// Storage whose inventory lives in the record of the ZNetView above it (s_items).
-public class Container : MonoBehaviour
+/// Storage whose inventory lives in the record of the ZNetView above it (s_items); using it opens it in the inventory screen.
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
     public Sprite m_bkg;
@@ -320,6 +320,18 @@ public class Container : MonoBehaviour
         Sync();
         return m_inventory;
     }
+
+    public string GetHoverName() => Localization.instance.Localize(m_name);
+    public string GetHoverText() => GetHoverName() + "\n[E] Open";
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_inUse || InventoryGui.instance == null) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool IsInUse() => m_inUse;
     public void SetInUse(bool inUse) => m_inUse = inUse;
