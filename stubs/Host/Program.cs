@@ -321,6 +321,7 @@ namespace Host
             Ship standing = player.GetStandingOnShip();
             Say("Player at " + player.transform.position + (standing != null ? " on " + standing.name : "")
                 + (player.GetControlledShip() != null ? " at the rudder" : ""));
+            Say("Masks: " + string.Join(", ", new object[] { player, GameCamera.instance }.SelectMany(Masks)));
             foreach (ZDO zdo in ZDOMan.instance.GetAllZDOs())
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
@@ -336,7 +337,26 @@ namespace Host
                 string storage = string.Join(", ", hold.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
                     .Select(g => g.Key + " x" + g.Sum(i => i.m_stack)));
                 Say("Ship " + prefab.name + " " + zdo.m_uid + " at " + at + " heading " + heading.ToString("0") + " speed "
-                    + speed.ToString("0.0") + (view == null ? " (not loaded)" : "") + " storage: " + (storage.Length > 0 ? storage : "empty"));
+                    + speed.ToString("0.0") + (view == null ? " (not loaded)" : "") + " storage: " + (storage.Length > 0 ? storage : "empty")
+                    + (view != null ? " hull layer " + string.Join("/", view.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger)
+                        .Select(c => LayerName(c.gameObject.layer)).Distinct()) : ""));
+            }
+        }
+
+        private static string LayerName(int layer) => LayerMask.LayerToName(layer) is { Length: > 0 } name ? name : layer.ToString();
+
+        /// Each mask field of an object (its own and its base classes'), with the layers it holds.
+        private static IEnumerable<string> Masks(object target)
+        {
+            for (Type type = target?.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = field.GetValue(target);
+                    if (!field.Name.Contains("Mask") || !(value is int || value is LayerMask)) continue;
+                    int mask = value is LayerMask layers ? layers.value : (int)value;
+                    yield return type.Name + "." + field.Name + " = " + string.Join(" ", Enumerable.Range(0, 32).Where(i => (mask & (1 << i)) != 0).Select(LayerName));
+                }
             }
         }
     }

@@ -120,6 +120,11 @@ namespace Host
             Solid(hinge, "Deck", new Vector3(8f, 0.5f, 12f), new Vector3(0f, 0f, 6f));
             Solid(bridge, "FrameLeft", new Vector3(1f, 6f, 1f), new Vector3(-4.5f, 3f, -6f));
             Solid(bridge, "FrameRight", new Vector3(1f, 6f, 1f), new Vector3(4.5f, 3f, -6f));
+            // The same bridge locked with a key, as the game's key doors are (Door.m_keyItem).
+            GameObject locked = Object.Instantiate(bridge, _holder.transform);
+            locked.name = "piece_drawbridge_locked";
+            locked.GetComponent<Door>().m_keyItem = Item("CryptKey", 1).GetComponent<ItemDrop>();
+            Prefabs.Add(locked);
 
             GameObject leviathan = Prefab("Leviathan", Layer("character"), typeof(ZNetView), typeof(Rigidbody), typeof(Leviathan));
             leviathan.GetComponent<Rigidbody>().isKinematic = true;

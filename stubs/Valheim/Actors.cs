@@ -82,11 +82,14 @@ public class Player : Humanoid
     private Ship m_deck;
     private Vector3 m_deckOffset, m_placed;
     private Quaternion m_deckTurn;
+    // What the use key's ray may hit, ships included.
+    private int m_interactMask;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
     {
         base.Awake();
+        m_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character", "terrain", "vehicle");
         m_steering = new Queue<Vector3>();
         s_players.Add(this);
         if (m_localPlayer != null) return;
