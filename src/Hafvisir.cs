@@ -450,6 +450,8 @@ namespace Hafvisir
                 // here rather than carrying on as the game would along its default heading.
                 if (!ship.HaveControllingPlayer())
                 {
+                    // The sail set while under way is furled, or the hull would sail on.
+                    ship.m_speed = Ship.Speed.Stop;
                     Vector3 drift = ship.m_body.linearVelocity;
                     // At a 0.02 s step the damping is 0.96 a step. Only horizontal drift is
                     // damped, and vertical motion is left to the water.

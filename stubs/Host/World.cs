@@ -171,7 +171,8 @@ namespace Host
 
         private static void Ship(string name, Vector3 size, int width, int height)
         {
-            GameObject ship = Prefab(name, Layer("vehicle"), typeof(ZNetView), typeof(Rigidbody));
+            // Ships are hammer pieces in the game, so they carry a Piece with the ship's name.
+            GameObject ship = Prefab(name, Layer("vehicle"), typeof(ZNetView), typeof(Rigidbody), typeof(Piece));
             ship.GetComponent<Rigidbody>().useGravity = false;
             ship.GetComponent<Rigidbody>().mass = size.z * 50f;
             GameObject floater = Child(ship, "FloatCollider", Layer("vehicle"), typeof(BoxCollider));
@@ -182,6 +183,7 @@ namespace Host
             storage.m_name = "$ship_" + name.ToLowerInvariant();
             storage.m_width = width;
             storage.m_height = height;
+            ship.GetComponent<Piece>().m_name = storage.m_name;
             ship.AddComponent<Ship>().m_floatCollider = floater.GetComponent<BoxCollider>();
             ship.AddComponent<WearNTear>();
         }
