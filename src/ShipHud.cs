@@ -40,7 +40,9 @@ internal static class ShipHud
     static string Line()
     {
         Player player = Player.m_localPlayer;
-        Ship ship = player != null ? Autopilot.CurrentShip(player) : null;
+        // The deck stood on or the rudder held; Autopilot.CurrentShip would also reset the fuel
+        // planning every frame.
+        Ship ship = player == null ? null : player.GetControlledShip() ?? player.GetStandingOnShip();
         ZNetView view = ship != null ? ship.m_nview : null;
         if (view == null || !view.IsValid()) return null;
 

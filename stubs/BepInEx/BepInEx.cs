@@ -54,7 +54,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }
 
@@ -73,8 +72,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -83,7 +80,6 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 File.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -97,12 +93,9 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> _entries = new();
         private readonly Dictionary<(string, string), string> _read = new();
 
-        public bool SaveOnConfigSet { get; set; }
-
         public ConfigFile(string configPath, bool saveOnInit)
         {
             _path = configPath;
-            SaveOnConfigSet = true;
             if (!System.IO.File.Exists(_path)) return;
             string section = "";
             foreach (string raw in System.IO.File.ReadAllLines(_path))
@@ -144,7 +137,6 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            if (!SaveOnConfigSet) return;
             var text = new StringBuilder();
             foreach (var group in _entries.GroupBy(e => e.Section))
             {

@@ -19,8 +19,6 @@ namespace UnityEngine
         internal bool _destroyed;
         public virtual string name { get; set; }
 
-        public int GetInstanceID() => _id;
-
         private static bool Dead(Object o) => o is null || o._destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -56,7 +54,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object obj) { if (obj != null) Scene.Doomed.Add(obj); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -189,7 +186,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new();
         private bool _active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -207,7 +203,6 @@ namespace UnityEngine
         {
             name = like.name;
             layer = like.layer;
-            tag = like.tag;
             _active = like._active;
             _transform = transform;
             Attach(transform);
@@ -224,7 +219,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => !_destroyed && _active && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -288,7 +282,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => _components.FirstOrDefault(c => !c._destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -322,8 +315,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public static GameObject Find(string name) => Scene.Roots.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -332,11 +323,9 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?._transform;
         public override string name { get => _gameObject?.name; set => _gameObject.name = value; }
-        public string tag => _gameObject.tag;
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -372,8 +361,6 @@ namespace UnityEngine
         }
 
         internal void Call(string message) => Scene.Message(GetType(), message)?.Invoke(this, null);
-
-        public void Invoke(string methodName, float time) => Scene.Message(GetType(), methodName)?.Invoke(this, null);
     }
 
     public class Transform : Component, IEnumerable
@@ -393,7 +380,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -410,7 +396,7 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value, Vector3.up); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
@@ -421,8 +407,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -476,7 +460,5 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public bool IsChildOf(Transform other) => this == other || (_parent != null && _parent.IsChildOf(other));
     }
 }

@@ -103,7 +103,6 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 GetPosition() => position;
 
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -213,14 +212,6 @@ namespace UnityEngine
             }
             distance = near;
             return near <= far;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
-        {
-            var hits = new RaycastHit[64];
-            int count = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask, QueryTriggerInteraction.Ignore);
-            hit = hits.Take(count).OrderBy(h => h.distance).FirstOrDefault();
-            return count > 0;
         }
     }
 

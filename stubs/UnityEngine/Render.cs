@@ -68,7 +68,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Rect rect => textureRect;
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
@@ -93,14 +92,11 @@ namespace UnityEngine
         }
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         /// Every material here is taken to have the standard shader's properties.
         public bool HasProperty(string name) => true;
         public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out var v) ? (float)v : 0f;
         public void SetVector(string name, Vector4 value) => _values[name] = value;
-        public Vector4 GetVector(string name) => _values.TryGetValue(name, out var v) ? (Vector4)v : default;
         public void SetColor(string name, Color value) => _values[name] = value;
         public Color GetColor(string name) => _values.TryGetValue(name, out var v) ? (Color)v : Color.white;
         public void SetTexture(string name, Texture value) => _values[name] = value;
