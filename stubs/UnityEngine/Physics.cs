@@ -103,7 +103,6 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 GetPosition() => position;
 
-
         public void AddForce(Vector3 force, ForceMode mode)
         {
             switch (mode)
