@@ -219,8 +219,6 @@ internal sealed class MapView
     sealed class LineGraphic : MaskableGraphic
     {
         static readonly Color32 Shadow = new Color32(0, 0, 0, 150);
-        static readonly Color32 Chevron = new Color32(255, 240, 190, 255);
-        const float ChevronSpacing = 34f, ChevronSpeed = 30f;
 
         public MapView View;
 
@@ -228,75 +226,24 @@ internal sealed class MapView
         {
             vh.Clear();
             if (View == null) return;
-            Rect bounds = rectTransform.rect;
 
             // Every shadow first, then every line, so no shadow falls across another line.
-            for (int pass = 0; pass < 2; pass++)
-            {
-                float h = pass == 0 ? 3.5f : 1.75f;
-                foreach (MapLine line in View.Lines)
-                {
-                    Nav.Route r = line.Route;
-                    if (r == null) continue;
-                    Color32 ahead = line.Color;
-                    // RouteLine's astern alpha, 80 of 255.
-                    Color32 astern = new Color32(ahead.r, ahead.g, ahead.b, (byte)(ahead.a * 80 / 255));
-                    for (int i = 1; i < r.Count; i++)
-                    {
-                        Vector2 a = View.WorldToLocal(r.X[i - 1], r.Z[i - 1]);
-                        Vector2 b = View.WorldToLocal(r.X[i], r.Z[i]);
-                        Vector2 d = b - a;
-                        if (d.sqrMagnitude < 0.01f) continue;
-                        d.Normalize();
-                        Color32 c = pass == 0 ? Shadow : r.Dist[i] <= line.Sailed ? astern : ahead;
-                        // Stretched by h past both ends, so segments overlap at bends.
-                        Quad(vh, a - d * h, b + d * h, new Vector2(-d.y, d.x) * h, c);
-                    }
-                }
-            }
-
-            float phase = Time.unscaledTime * ChevronSpeed % ChevronSpacing;
             foreach (MapLine line in View.Lines)
             {
-                Nav.Route r = line.Route;
-                if (r == null || !line.Flowing) continue;
-                // As in RouteLine: spacing carries over bends and counts from the first segment
-                // still ahead.
-                float cum = 0f, next = phase;
-                for (int i = 1; i < r.Count; i++)
-                {
-                    if (r.Dist[i] <= line.Sailed) continue;
-                    Vector2 a = View.WorldToLocal(r.X[i - 1], r.Z[i - 1]);
-                    Vector2 b = View.WorldToLocal(r.X[i], r.Z[i]);
-                    float len = (b - a).magnitude;
-                    if (len < 0.01f) continue;
-                    Vector2 d = (b - a) / len;
-                    Vector2 side = new Vector2(-d.y, d.x);
-                    for (; next <= cum + len; next += ChevronSpacing)
-                    {
-                        Vector2 p = a + d * (next - cum);
-                        if (p.x < bounds.xMin - 10f || p.x > bounds.xMax + 10f ||
-                            p.y < bounds.yMin - 10f || p.y > bounds.yMax + 10f) continue;
-                        // Stops short of the 65000-vertex limit of a UI mesh.
-                        if (vh.currentVertCount > 60000) return;
-                        Vector2 tip = p + d * 5f;
-                        Quad(vh, tip, p - d * 3f + side * 6f, d * 1.6f, Chevron);
-                        Quad(vh, tip, p - d * 3f - side * 6f, d * 1.6f, Chevron);
-                    }
-                    cum += len;
-                }
+                if (line.Route != null) RouteLine.Segments(vh, line.Route, 3.5f, View.WorldToLocal, Shadow, Shadow, line.Sailed);
             }
-        }
-
-        static void Quad(VertexHelper vh, Vector2 a, Vector2 b, Vector2 side, Color32 color)
-        {
-            int i = vh.currentVertCount;
-            vh.AddVert(a - side, color, Vector2.zero);
-            vh.AddVert(a + side, color, Vector2.zero);
-            vh.AddVert(b + side, color, Vector2.zero);
-            vh.AddVert(b - side, color, Vector2.zero);
-            vh.AddTriangle(i, i + 1, i + 2);
-            vh.AddTriangle(i, i + 2, i + 3);
+            foreach (MapLine line in View.Lines)
+            {
+                if (line.Route == null) continue;
+                Color32 ahead = line.Color;
+                // RouteLine's astern alpha, 80 of 255.
+                Color32 astern = new Color32(ahead.r, ahead.g, ahead.b, (byte)(ahead.a * 80 / 255));
+                RouteLine.Segments(vh, line.Route, 1.75f, View.WorldToLocal, ahead, astern, line.Sailed);
+            }
+            foreach (MapLine line in View.Lines)
+            {
+                if (line.Route != null && line.Flowing) RouteLine.Chevrons(vh, line.Route, line.Sailed, rectTransform.rect, View.WorldToLocal);
+            }
         }
     }
 }

@@ -25,24 +25,33 @@ internal sealed class RouteLine : MaskableGraphic
 		float progress = Autopilot.State is PilotState.Sailing or PilotState.Paused ? Autopilot.Progress : 0f;
 
 		// Pass 0 lays the 3.5-wide black shadow first; pass 1 draws the 1.75-wide line over it.
-		for (int pass = 0; pass < 2; pass++)
-		{
-			float h = pass == 0 ? 3.5f : 1.75f;
-			for (int i = 1; i < r.Count; i++)
-			{
-				var a = ChartWindow.WorldToLocal(r.X[i - 1], r.Z[i - 1]);
-				var b = ChartWindow.WorldToLocal(r.X[i], r.Z[i]);
-				var d = b - a;
-				if (d.sqrMagnitude < 0.01f) continue;
-				d.Normalize();
-				var c = pass == 0 ? Shadow : r.Dist[i] <= progress ? Astern : Ahead;
-				// Each segment is stretched by h past both ends so segments overlap at bends
-				// instead of leaving gaps.
-				Quad(vh, a - d * h, b + d * h, new Vector2(-d.y, d.x) * h, c);
-			}
-		}
+		Segments(vh, r, 3.5f, ChartWindow.WorldToLocal, Shadow, Shadow, progress);
+		Segments(vh, r, 1.75f, ChartWindow.WorldToLocal, Ahead, Astern, progress);
+		Chevrons(vh, r, progress, bounds, ChartWindow.WorldToLocal);
+	}
 
-		// World-anchored dashes that march toward the end, sparse and drawn on top of the solid line.
+	/// One band along the route, h either side of it, in the astern colour up to progress. The
+	/// fleet window's chart draws its lines with it too.
+	internal static void Segments(VertexHelper vh, Nav.Route r, float h, System.Func<float, float, Vector2> local,
+		Color32 ahead, Color32 astern, float progress)
+	{
+		for (int i = 1; i < r.Count; i++)
+		{
+			var a = local(r.X[i - 1], r.Z[i - 1]);
+			var b = local(r.X[i], r.Z[i]);
+			var d = b - a;
+			if (d.sqrMagnitude < 0.01f) continue;
+			d.Normalize();
+			var c = r.Dist[i] <= progress ? astern : ahead;
+			// Each segment is stretched by h past both ends so segments overlap at bends
+			// instead of leaving gaps.
+			Quad(vh, a - d * h, b + d * h, new Vector2(-d.y, d.x) * h, c);
+		}
+	}
+
+	/// World-anchored dashes that march toward the end, sparse and drawn on top of the solid line.
+	internal static void Chevrons(VertexHelper vh, Nav.Route r, float progress, Rect bounds, System.Func<float, float, Vector2> local)
+	{
 		float phase = Time.unscaledTime * ChevronSpeed % ChevronSpacing;
 		// next carries over between segments, keeping chevrons 34 apart across bends; phase moves
 		// 30 units a second, e.g. 2 s gives 60 % 34 = 26.
@@ -52,8 +61,8 @@ internal sealed class RouteLine : MaskableGraphic
 			// Sailed segments add nothing to cum, so spacing is measured from the first segment
 			// still ahead.
 			if (r.Dist[i] <= progress) continue;
-			var a = ChartWindow.WorldToLocal(r.X[i - 1], r.Z[i - 1]);
-			var b = ChartWindow.WorldToLocal(r.X[i], r.Z[i]);
+			var a = local(r.X[i - 1], r.Z[i - 1]);
+			var b = local(r.X[i], r.Z[i]);
 			float len = (b - a).magnitude;
 			if (len < 0.01f) continue;
 			var d = (b - a) / len;
