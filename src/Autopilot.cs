@@ -933,7 +933,7 @@ namespace Hafvisir
                 {
                     Vector3 at = leviathan.transform.position;
                     if ((at - pos).sqrMagnitude > 250f * 250f) continue;
-                    changed |= MarkDisc(at, 32f, cell, false);
+                    changed |= MarkDisc(at, 32f, cell, true);
                 }
                 foreach (IMonoUpdater updater in Ship.Instances)
                 {

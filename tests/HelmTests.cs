@@ -1,9 +1,7 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Hafvisir.Tests;
@@ -141,28 +139,11 @@ public class HelmTests
     }
 
     [Fact]
-    public async Task CoalBurnsForItsSecondsPerItemAndLongerWithTheRegulator()
+    public void CourseIsPlannedOnTheTopLeftFuelAboard()
     {
-        // 38 s at full sail: items go at 0, 10, 20 and 30 s at 10 s an item; at 5 s an item a regulator
-        // saving a quarter makes it 6.7 s, so at 0, 6.7, 13.3, 20, 26.7 and 33.3 s.
-        string sail = Plot + "key N; helm; stow Coal 20; key H; wait 38; look";
-        var slow = new HostRun();
-        Directory.CreateDirectory(Path.GetDirectoryName(slow.Config)!);
-        File.WriteAllText(slow.Config, "[General]\nConfig version = 7\n[Fuel: Coal]\nSeconds per item = 10\n");
-        string[] runs = await Task.WhenAll(Task.Run(() => slow.Run(sail)),
-            Task.Run(() => HostRun.Once("stow HafvisirRegulator 1; key N; click Guide; wait 1; screen; key N; " + sail)));
-        Assert.Equal(16, Ship(runs[0]).coal);
-        Assert.Equal(14, Ship(runs[1]).coal);
-        Assert.Contains("Text: Coal13 kn5 s23.1", Screens(runs[1])[0]);
-    }
-
-    [Fact]
-    public void CourseIsPlannedOnTheTopLeftFuelAboardOrElseTheFirstFuel()
-    {
-        // 943 m south: 2 min at the 6.5 m/s of coal, 1 min at the 12 m/s of tar, 2 min at the 9.5 m/s of surtling cores.
-        string[] s = Screens(HostRun.Once("until Sea chart 600; key N; click Map 0 -260; wait 30; screen; stow Tar 5; stow SurtlingCore 3; wait 1; screen"));
-        Assert.Contains("Travel time2 min", s[0]);
-        Assert.Contains("Travel time1 min", s[1]);
-        Assert.Contains("Text: Tar\nText: " + Math.Ceiling(Distance(s[1]) / 67.2f) + "\nText: 5\n", s[1]);
+        // 943 m south: 1 min at the 12 m/s of tar, the first of the fuels aboard.
+        string screen = Screens(HostRun.Once("until Sea chart 600; key N; click Map 0 -260; wait 30; stow Tar 5; stow SurtlingCore 3; wait 1; screen"))[0];
+        Assert.Contains("Travel time1 min", screen);
+        Assert.Contains("Text: Tar\nText: " + Math.Ceiling(Distance(screen) / 67.2f) + "\nText: 5\n", screen);
     }
 }

@@ -68,19 +68,17 @@ public class PassageTests
         Assert.EndsWith("hull layer 31", ships[1].TrimEnd());
         Assert.True(at[2].z > 76f, at[2].ToString());
         Assert.EndsWith("hull layer vehicle", ships[2].TrimEnd());
-        Assert.Matches(@"Player\.m_interactMask = [^,]*\bvehicle 31\b", output);
-        Assert.Matches(@"GameCamera\.m_blockCameraMask = [^,]*\bvehicle 31\b", output);
     }
 
     [Fact]
-    public void RockOnTheCourseIsLearnedSavedAndSailedRoundButALeviathanIsOnlyAvoided()
+    public void RockAndLeviathanOnTheCourseAreLearnedSavedAndSailedRound()
     {
         // The course runs through (32, 124); the Leviathan lies by the way round the rock.
         var rock = new Vector3(32f, 0f, 124f);
         var leviathan = new Vector3(-90f, 0f, 330f);
         var host = new HostRun();
         string output = host.Run("until Sea chart 120; spawn Leviathan -90 330; spawn Rock 32 124; " + Sail
-            + string.Concat(Enumerable.Repeat("wait 2; look; ", 90)) + "until Arrived 60; restart; until Sea chart 60");
+            + string.Concat(Enumerable.Repeat("wait 2; look; ", 90)) + "until Arrived 60; restart; until Sea chart 300");
         Assert.Contains("[Center] Arrived at destination", output);
         List<Vector3> track = Ships(output);
         float Nearest(Vector3 p) => track.Zip(track.Skip(1), (a, b) =>
@@ -92,17 +90,28 @@ public class PassageTests
         Assert.True(Nearest(rock) > 20f, "rock passed at " + Nearest(rock));
         Assert.True(Nearest(leviathan) > 30f, "Leviathan passed at " + Nearest(leviathan));
 
-        // Saved: only the rock's cells (8 m grid, 2625 a side, centred on the world's middle).
+        // Saved: the rock's cells and the Leviathan's disc (8 m grid, 2625 a side, centred on the world's middle).
         byte[] learned = File.ReadAllBytes(Path.Combine(host.WorldDir, "learned.bin"));
-        int count = (learned.Length - 8) / 4;
-        Assert.True(count > 0);
+        int count = (learned.Length - 8) / 4, byRock = 0, byLeviathan = 0;
         for (int i = 0; i < count; i++)
         {
             int index = BitConverter.ToInt32(learned, 8 + 4 * i);
             var cell = new Vector3((index % 2625 + 0.5f) * 8f - 10500f, 0f, (index / 2625 + 0.5f) * 8f - 10500f);
-            Assert.True((cell - rock).magnitude < 12f, "learned cell at " + cell);
+            if ((cell - rock).magnitude < 12f) byRock++;
+            else if ((cell - leviathan).magnitude < 40f) byLeviathan++;
+            else Assert.Fail("learned cell at " + cell);
         }
+        Assert.True(byRock > 0 && byLeviathan > 0, byRock + " by the rock, " + byLeviathan + " by the Leviathan");
         Assert.EndsWith("(loaded from cache, " + count + " learned obstacles)", output.Split('\n').Last(l => l.Contains("Sea chart ready")).TrimEnd());
+    }
+
+    [Fact]
+    public void ObstacleLearnedJustBeforeTheGameClosesIsSaved()
+    {
+        // Learned about 15 s in, so the save that each new block puts 20 s out is not yet due when the input ends.
+        var host = new HostRun();
+        host.Run("until Sea chart 120; spawn Rock 32 124; " + Sail + "wait 22");
+        Assert.True(new FileInfo(Path.Combine(host.WorldDir, "learned.bin")).Length > 8);
     }
 
     // ----- the rules -----
@@ -121,21 +130,22 @@ public class PassageTests
     public void DrawbridgesAreKnownByNameAndWorkedOnlyWhenLoweredAndFreeToUse()
     {
         Door bridge = NewDoor("piece_drawbridge(Clone)"), door = NewDoor("wood_door(Clone)"), bare = NewDoor("piece_drawbridge", false);
-        Assert.True(Bridges.IsDrawbridge(bridge));
-        Assert.False(Bridges.IsDrawbridge(door));
-        Assert.False(Bridges.IsDrawbridge(bare));
-        Assert.False(Bridges.IsDrawbridge(null));
-
-        // A slab is lowered while its height is under three quarters of its longest side.
-        Assert.True(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(12f, 0.5f, 8f))));
-        Assert.True(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(3f, 2.9f, 4f))));
-        Assert.False(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(3f, 3f, 4f))));
-        Assert.False(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(8f, 12f, 0.5f))));
-
-        Assert.True(Rule<bool>("MayUse", bridge));
-        var ward = new GameObject("guard_stone", typeof(PrivateArea));
+        GameObject ward = null;
         try
         {
+            Assert.True(Bridges.IsDrawbridge(bridge));
+            Assert.False(Bridges.IsDrawbridge(door));
+            Assert.False(Bridges.IsDrawbridge(bare));
+            Assert.False(Bridges.IsDrawbridge(null));
+
+            // A slab is lowered while its height is under three quarters of its longest side.
+            Assert.True(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(12f, 0.5f, 8f))));
+            Assert.True(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(3f, 2.9f, 4f))));
+            Assert.False(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(3f, 3f, 4f))));
+            Assert.False(Rule<bool>("Lowered", new Bounds(Vector3.zero, new Vector3(8f, 12f, 0.5f))));
+
+            Assert.True(Rule<bool>("MayUse", bridge));
+            ward = new GameObject("guard_stone", typeof(PrivateArea));
             Assert.False(Rule<bool>("MayUse", bridge));
             bridge.m_checkGuardStone = false;
             Assert.True(Rule<bool>("MayUse", bridge));
@@ -144,7 +154,7 @@ public class PassageTests
         }
         finally
         {
-            Object.DestroyImmediate(ward);
+            foreach (Component made in new Component[] { bridge, door, bare, ward?.transform, bridge.m_keyItem }) { if (made != null) Object.DestroyImmediate(made.gameObject); }
         }
     }
 

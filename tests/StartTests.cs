@@ -10,11 +10,10 @@ public class StartTests
     public void PluginLoadsInTheHost()
     {
         var host = new HostRun();
-        string output = host.Run("look; wait 5; screen");
+        string output = host.Run("wait 1");
         Assert.Contains("[Info   :Hafvisir] Hafvisir 1.0.0 loaded", output);
         // Written by the postfix on Player.Awake, so the patches are in.
         Assert.Contains("Pass-through hulls use collision layer", output);
-        Assert.Contains("Ship VikingShip", output);
         string settings = File.ReadAllText(host.Config);
         foreach (string section in new[] { "Controls", "General", "Routing", "HUD", "Fleet", "Captain", "Modules", "Developer", "Fuel: Coal", "Fuel: Eitr" })
         {

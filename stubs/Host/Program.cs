@@ -24,6 +24,7 @@ namespace Host
         private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         private static float _fixedDue;
         private static Lines _out;
+        private static readonly List<GameObject> Plugins = new();
 
         /// Remembers the lines printed, so `until` can wait for one.
         private sealed class Lines : TextWriter
@@ -76,8 +77,11 @@ namespace Host
                 catch (Exception e) { System.Console.WriteLine("Error: " + (e.InnerException ?? e)); }
                 System.Console.Out.Flush();
             }
+            // The game ends as it does in play: the world is left, then the loader's objects go with a last frame.
             World.Unload();
-            Scene.EndFrame();
+            Frame();
+            foreach (GameObject plugin in Plugins) Object.Destroy(plugin);
+            Frame();
             return 0;
         }
 
@@ -90,6 +94,7 @@ namespace Host
                 var go = new GameObject(type.FullName);
                 Object.DontDestroyOnLoad(go);
                 go.AddComponent(type);
+                Plugins.Add(go);
             }
         }
 
@@ -303,7 +308,7 @@ namespace Host
             Say("Hit " + name + " for " + damage + ", health " + target.GetHealth());
         }
 
-        /// Every drawn text and button of the open windows and the HUD, and each graphic's vertices.
+        /// Every drawn text and button of the open windows and the HUD, and each graphic's vertex count.
         private static void Screen()
         {
             foreach (Graphic graphic in CanvasUpdateRegistry.drawn)

@@ -387,24 +387,11 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
         m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-    // Through the whole matrix, divided by w.
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector4 v = this * new Vector4(p.x, p.y, p.z, 1f);
-        return new Vector3(v.x / v.w, v.y / v.w, v.z / v.w);
-    }
-
     // Through the rotation, scale and translation only.
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    // Through the rotation and scale only.
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
     public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
@@ -423,7 +410,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
@@ -451,7 +437,6 @@ public static class Mathf
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     // Halves round to even, as in the engine: 2.5 gives 2, 3.5 gives 4.
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
@@ -461,7 +446,6 @@ public static class Mathf
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
@@ -478,8 +462,6 @@ public static class Mathf
 
     // t wrapped into [0, length).
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 }
 
 public struct Color : IEquatable<Color>
@@ -493,10 +475,8 @@ public struct Color : IEquatable<Color>
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
     public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
     public static Color Lerp(Color a, Color b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
@@ -605,7 +585,6 @@ public struct Rect : IEquatable<Rect>
     // Minimum edges in, maximum edges out.
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
     public bool Contains(Vector3 point) => Contains((Vector2)point);
-    public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
     public static bool operator ==(Rect a, Rect b) => a.Equals(b);
     public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
@@ -625,7 +604,6 @@ public struct Bounds : IEquatable<Bounds>
 
     public Vector3 center { get => _center; set => _center = value; }
     public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
-    public Vector3 extents { get => _extents; set => _extents = value; }
     public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
     public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
 
@@ -659,8 +637,6 @@ public struct Bounds : IEquatable<Bounds>
 public static class Random
 {
     private static System.Random _source = new System.Random();
-
-    public static void InitState(int seed) => _source = new System.Random(seed);
 
     // In [0, 1], both ends included.
     public static float value => (float)(_source.Next(0, 16777217) / 16777216.0);

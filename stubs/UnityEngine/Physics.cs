@@ -47,7 +47,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger;
         public Vector3 center;
-        internal readonly HashSet<Collider> _ignored = new();
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
@@ -145,15 +144,8 @@ namespace UnityEngine
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => Ignored[layer1, layer2];
 
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            if (ignore) { a._ignored.Add(b); b._ignored.Add(a); }
-            else { a._ignored.Remove(b); b._ignored.Remove(a); }
-        }
-
-        /// True where the two colliders would stop one another.
-        public static bool Collide(Collider a, Collider b) =>
-            !Ignored[a.gameObject.layer, b.gameObject.layer] && !a._ignored.Contains(b) && !a.isTrigger && !b.isTrigger;
+        /// Bodies are not stopped by one another's colliders here, so there is no pair to ignore.
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         internal static IEnumerable<Collider> All(int mask, QueryTriggerInteraction triggers) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.Live(mask, triggers));

@@ -106,16 +106,6 @@ namespace UnityEngine
             }
         }
 
-        /// Bottom-left, top-left, top-right, bottom-right, in world space.
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            Rect r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-
         internal static Vector2 Mul(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     }
 
@@ -145,8 +135,6 @@ namespace UnityEngine.Events
         internal object _owner;
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {
@@ -245,7 +233,6 @@ namespace UnityEngine.UI
         private Sprite _sprite;
         private Type _type;
         private bool _preserveAspect;
-        private float _fillAmount = 1f;
 
         public Sprite sprite
         {
@@ -260,15 +247,7 @@ namespace UnityEngine.UI
 
         public Type type { get => _type; set { if (_type != value) { _type = value; SetVerticesDirty(); } } }
         public bool preserveAspect { get => _preserveAspect; set { if (_preserveAspect != value) { _preserveAspect = value; SetVerticesDirty(); } } }
-        public float fillAmount { get => _fillAmount; set { float v = Mathf.Clamp01(value); if (_fillAmount != v) { _fillAmount = v; SetVerticesDirty(); } } }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            // An empty fill draws nothing; sprites here carry no borders, so Sliced meshes as Simple.
-            if (_type == Type.Filled && _fillAmount <= 0f) vh.Clear();
-            else base.OnPopulateMesh(vh);
-        }
     }
 
     public class RawImage : MaskableGraphic

@@ -123,7 +123,6 @@ public class Player : Humanoid
 
     public Ship GetControlledShip() => m_shipControl;
     public Ship GetStandingOnShip() => m_deck;
-    public bool IsAttachedToShip() => m_shipControl != null;
 
     /// Takes the rudder (the host's `helm`); the ship's record becomes this player's to drive.
     public void StartShipControl(Ship ship)
@@ -417,19 +416,9 @@ public class WearNTear : MonoBehaviour
     }
 }
 
-/// Something used by hand that hands the use to its callback.
-public class Switch : MonoBehaviour, Hoverable, Interactable
+/// Something used by hand; the plug-in only strips it from what it copies.
+public class Switch : MonoBehaviour
 {
-    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
-
-    public Callback m_onUse;
-    public string m_name = "";
-    public string m_hoverText = "";
-
-    public string GetHoverText() => Localization.instance.Localize(m_hoverText);
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 }
 
 /// A ward: inside an enabled one, building and working doors are refused.

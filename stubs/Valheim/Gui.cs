@@ -453,7 +453,7 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     public void OnSold() => m_randomSellFX.Create(transform.position, Quaternion.identity);
 }
 
-/// The store window: the trader's wares as buttons, the player's coins, Buy and Sell.
+/// The store window: the trader's wares as buttons, the player's coins and Buy.
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
@@ -556,25 +556,9 @@ public class StoreGui : MonoBehaviour
         m_trader.OnBought(item);
         m_coinText.text = "Coins: " + Coins(player);
     }
-
-    /// Sells one stack of a valuable from the player's inventory for its value in coins.
-    public void Sell(string name)
-    {
-        Player player = Player.m_localPlayer;
-        if (m_trader == null || player == null) return;
-        Inventory inventory = player.GetInventory();
-        ItemDrop.ItemData item = inventory.GetAllItems().FirstOrDefault(i => i.m_shared.m_value > 0
-            && string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
-        GameObject coins = ObjectDB.instance?.GetItemPrefab("Coins");
-        if (item == null || coins == null) return;
-        inventory.RemoveItem(item);
-        inventory.AddItem(coins, item.m_shared.m_value * item.m_stack);
-        player.Message(MessageHud.MessageType.TopLeft, "Sold " + Localization.instance.Localize(item.m_shared.m_name), item.m_stack);
-        m_trader.OnSold();
-    }
 }
 
-/// The map: texture numbers, pin icons, exploring around the player, and the large map (M).
+/// The map: texture numbers, pin icons, the explore radius and the large map (M).
 public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
@@ -592,21 +576,17 @@ public class Minimap : MonoBehaviour
     public float m_minZoom = 0.01f;
     public float m_maxZoom = 1f;
     public float m_exploreRadius = 100f;
-    public float m_exploreInterval = 1f;
     public Texture2D m_mapTexture;
     public Material m_mapLargeShader;
     public GameObject m_largeRoot;
     public GameObject m_largeShipMarker;
     public List<SpriteData> m_icons = new();
-    private bool[] m_explored;
-    private float m_exploreTimer;
 
     private void Awake()
     {
         instance = this;
         m_mapTexture = new Texture2D(m_textureSize, m_textureSize) { name = "map" };
         m_mapLargeShader = new Material((Shader)null) { name = "mapshader" };
-        m_explored = new bool[m_textureSize * m_textureSize];
         foreach (PinType type in Enum.GetValues(typeof(PinType))) m_icons.Add(new SpriteData { m_name = type, m_icon = GameGui.Icon("mapicon_" + type.ToString().ToLowerInvariant()) });
         m_largeRoot = GameGui.Rect("large", transform, 1920f, 1080f).gameObject;
         m_largeShipMarker = GameGui.Rect("ShipMarker", m_largeRoot.transform, 32f, 32f).gameObject;
@@ -627,35 +607,10 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() => instance != null && instance.m_largeRoot.activeSelf;
 
-    /// Uncovers the map within the explore radius of the player, once per interval.
+    /// Where the game uncovers the map within the explore radius of the player; the stand-in draws no
+    /// map, so only the call is left, for the patches on it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateExplore(float dt, Player player)
-    {
-        m_exploreTimer += dt;
-        if (m_exploreTimer < m_exploreInterval) return;
-        m_exploreTimer = 0f;
-        WorldToPixel(player.transform.position, out int cx, out int cy);
-        int reach = Mathf.CeilToInt(m_exploreRadius / m_pixelSize);
-        for (int y = Math.Max(0, cy - reach); y <= Math.Min(m_textureSize - 1, cy + reach); y++)
-        {
-            for (int x = Math.Max(0, cx - reach); x <= Math.Min(m_textureSize - 1, cx + reach); x++)
-            {
-                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= reach * reach) m_explored[y * m_textureSize + x] = true;
-            }
-        }
-    }
-
-    public bool IsExplored(Vector3 worldPos)
-    {
-        WorldToPixel(worldPos, out int x, out int y);
-        return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && m_explored[y * m_textureSize + x];
-    }
-
-    private void WorldToPixel(Vector3 p, out int x, out int y)
-    {
-        x = Mathf.FloorToInt(p.x / m_pixelSize) + m_textureSize / 2;
-        y = Mathf.FloorToInt(p.z / m_pixelSize) + m_textureSize / 2;
-    }
+    private void UpdateExplore(float dt, Player player) { }
 
     /// The map texture spans m_textureSize × m_pixelSize metres centred on the world's origin.
     public void WorldToMapPoint(Vector3 p, out float mx, out float my)

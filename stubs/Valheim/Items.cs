@@ -52,7 +52,6 @@ public class ItemDrop : MonoBehaviour
             public int m_value;
             public bool m_teleportable = true;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
         }
@@ -77,8 +76,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
@@ -351,12 +348,9 @@ public class Fish : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
-
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
-    public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
 
     [Serializable]
@@ -364,7 +358,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 }
@@ -398,8 +391,6 @@ public class Localization
         ["piece_cartographytable"] = "Cartography Table", ["piece_drawbridge"] = "Drawbridge",
         ["enemy_greydwarf"] = "Greydwarf", ["enemy_leviathan"] = "Leviathan",
     };
-
-    public void AddWord(string key, string value) => m_words[key] = value;
 
     public string Localize(string text) =>
         text == null ? null : Token.Replace(text, m => m_words.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);

@@ -33,7 +33,6 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -95,12 +94,8 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
 
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
@@ -161,7 +156,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
-    public string m_playerName = "";
 }
 
 /// The session: this process is the server and the local player, with no remote peers.
@@ -186,8 +180,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public string GetWorldName() => m_worldName;
     /// World time: the game clock the host advances.
     public double GetTimeSeconds() => Time.time;
@@ -293,7 +285,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
-    public void Unregister(string name) => m_functions.Remove(name);
 
     /// Goes to the record's owner, which is always this process.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZDOMan.GetSessionID(), method, parameters);
@@ -420,7 +411,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public void Clear() => m_stream.SetLength(0);
 

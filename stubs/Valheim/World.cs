@@ -86,11 +86,8 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public static float WaterLevel => instance != null ? instance.m_waterLevel : 30f;
-
-    public bool IsZoneLoaded(Vector3 point) => Heightmap.GetHeight(point, out _);
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 }
 
 public static class DUtils
