@@ -238,7 +238,15 @@ internal sealed class PathFinder
 
     /// The cell nearest (x, z) within reach that has room for the hull and, unless water is 0, lies
     /// in that body of water; -1 when there is none.
-    private int Nearest(float x, float z, float reach, float hull, int water)
+    private int Nearest(float x, float z, float reach, float hull, int water) =>
+        Nearest(x, z, reach, cell => _grid.Clear[cell] >= hull && (water == 0 || _water[cell] == water));
+
+    /// After a search that found no way to the goal: the expanded cell nearest the goal within
+    /// reach, or -1.
+    private int NearestClosed(float x, float z) => Nearest(x, z, GoalReach, cell => (_from[cell] & Closed) != 0);
+
+    /// The cell nearest (x, z) within reach that fits; the cell holding (x, z) first. -1 when none fits.
+    private int Nearest(float x, float z, float reach, Func<int, bool> fits)
     {
         var size = _grid.Size;
         var centre = _grid.Index(x, z);
@@ -251,35 +259,9 @@ internal sealed class PathFinder
             for (var ix = Math.Max(0, cx - r); ix <= Math.Min(size - 1, cx + r); ix++)
             {
                 var cell = iz * size + ix;
-                if (_grid.Clear[cell] < hull || (water != 0 && _water[cell] != water)) continue;
+                if (!fits(cell)) continue;
                 float dx = _grid.CellX(ix) - x, dz = _grid.CellZ(iz) - z;
                 var gap = cell == centre ? 0f : dx * dx + dz * dz;
-                if (gap > bestGap) continue;
-                bestGap = gap;
-                best = cell;
-            }
-        }
-        return best;
-    }
-
-    /// After a search that found no way to the goal: the expanded cell nearest the goal within
-    /// reach, or -1.
-    private int NearestClosed(float x, float z)
-    {
-        var size = _grid.Size;
-        var centre = _grid.Index(x, z);
-        int cx = centre % size, cz = centre / size;
-        var r = (int)Math.Ceiling(GoalReach / _grid.Cell);
-        var best = -1;
-        var bestGap = GoalReach * GoalReach;
-        for (var iz = Math.Max(0, cz - r); iz <= Math.Min(size - 1, cz + r); iz++)
-        {
-            for (var ix = Math.Max(0, cx - r); ix <= Math.Min(size - 1, cx + r); ix++)
-            {
-                var cell = iz * size + ix;
-                if ((_from[cell] & Closed) == 0) continue;
-                float dx = _grid.CellX(ix) - x, dz = _grid.CellZ(iz) - z;
-                var gap = dx * dx + dz * dz;
                 if (gap > bestGap) continue;
                 bestGap = gap;
                 best = cell;
