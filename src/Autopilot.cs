@@ -91,8 +91,7 @@ namespace Hafvisir
                 Warning = Tightness(route, ship);
                 if (route == null)
                 {
-                    Publish(PilotState.Idle);
-                    State = PilotState.Idle;
+                    ClearCourse();
                     Problem = Explain(failure, aboard);
                     Notify(Problem);
                     return;
@@ -187,7 +186,7 @@ namespace Hafvisir
                 return;
             }
             // Engaging with an empty hold is allowed while the current item still burns.
-            if (Fuels.Next(Hold(ship), out _) == null && _burnLeft <= 0f)
+            if (Fuels.Next(Hold(ship), out _) == null && (_burnLeft <= 0f || ship != _ship))
             {
                 Notify("No fuel in the ship's storage");
                 return;
@@ -1004,6 +1003,8 @@ namespace Hafvisir
             WorldNav.RequestRoute(ship.transform.position, Destination, HullClearance(ship), false, (route, failure) =>
             {
                 Planning = false;
+                // A course cleared or finished while the request was out stays cleared.
+                if (State == PilotState.Idle) return;
                 if (route == null)
                 {
                     Problem = Explain(failure, true);

@@ -844,9 +844,9 @@ static class FleetWindow
         // table cannot move a crewed ship.
         if (crewed && _hasDestination) ClearDestination();
         bool stopped = ship != null && (ship.State == VoyageState.Adrift || ship.State == VoyageState.Cursed);
-        // Only State None counts as ready. For any other state the length stays 0, so no fuel
-        // shows as needed and Send stays off.
-        bool ready = ship != null && ship.State == VoyageState.None;
+        // Only None and Anchored count as ready. For any other state the length stays 0, so no
+        // fuel shows as needed and Send stays off.
+        bool ready = ship != null && (ship.State == VoyageState.None || ship.State == VoyageState.Anchored);
 
         Fuels.ResolveAll();
         float length = ready && _plan != null ? _plan.Length : 0;
@@ -1065,10 +1065,10 @@ static class FleetWindow
         WorldNav.RequestRoute(ship.Position, goal, clearance, false, (route, failure) =>
         {
             _planning = false;
-            // A reply can arrive after the player has picked another ship. It clears the planning
-            // flag either way, but only fills the plan when the ship asked about is still the one
-            // selected, so a stale route never shows for the wrong ship.
-            if (forShip != _selected) return;
+            // A reply can arrive after the player has picked another ship or cleared the destination.
+            // It clears the planning flag either way, but only fills the plan when the ship asked
+            // about is still the one selected with a destination, so a stale route never shows.
+            if (forShip != _selected || !_hasDestination) return;
             _plan = route;
             _problem = route == null ? Explain(failure) : null;
             _refresh = 0;

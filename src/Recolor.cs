@@ -81,14 +81,14 @@ internal static class Recolor
         }
     }
 
-    // Each source texture is worked over once however many materials and renderers share it.
-    private static readonly Dictionary<Texture, Texture2D> Done = new();
+    // Each source texture is worked over once for each tint however many materials and renderers share it.
+    private static readonly Dictionary<(Texture, Color), Texture2D> Done = new();
 
     private static Texture2D Whole(Texture source, Color tint)
     {
         // A cached texture that Unity has since destroyed compares equal to null and is made
         // again.
-        if (Done.TryGetValue(source, out Texture2D done) && done != null)
+        if (Done.TryGetValue((source, tint), out Texture2D done) && done != null)
         {
             return done;
         }
@@ -103,7 +103,7 @@ internal static class Recolor
         Shift(read, tint);
         // Tiling textures keep repeating as before.
         read.wrapMode = source.wrapMode;
-        Done[source] = read;
+        Done[(source, tint)] = read;
         return read;
     }
 

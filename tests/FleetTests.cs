@@ -43,7 +43,7 @@ public sealed class FleetRuns
             Task.Run(() => stops.Run(string.Format(Setup, 133) +
                 "spawn Karve 300 300; spawn VikingShip -300 300; goto 300 300; stow HafvisirBeacon 1; stow Coal 2; stow Tar 20; " +
                 "goto -300 300; stow HafvisirBeacon 1; stow Coal 5; " +
-                Open + "click Karve 170; click Bay; wait 20; click Send Ship; wait 3; click Cancel Trip; wait 1; look; wait 20; look; " +
+                Open + "click Karve 170; click Bay; wait 20; click Send Ship; click Bay; wait 3; click Cancel Trip; wait 0.1; screen; wait 1; look; wait 20; look; " +
                 "click Bay; wait 20; click Send Ship; click Longship 701; click Bay; wait 20; click Send Ship; " +
                 "until out of fuel 100; goto -300 300; hit VikingShip 50; goto 700 0; until Aegir 100; wait 2; " +
                 "click Karve 170; wait 2; screen; click Recover 33; until towed 200; look; " +
@@ -150,6 +150,8 @@ public class FleetTests(FleetRuns runs) : IClassFixture<FleetRuns>
     public void CancelStopsTheShipAndRefundsTheFuelNotSailed()
     {
         Assert.Contains("[TopLeft] Karve 170 stopped: cancelled at the Captain's Table", runs.Stops);
+        // Stopped where it was, it can be sent on at once to the destination chosen while it sailed.
+        Assert.Contains("Button: Send Ship\n", FleetRuns.Screens(runs.Stops)[0]);
         var karve = FleetRuns.Looks(runs.Stops, "1001:3");
         // Two coal then ten tar were charged; about 15 m sailed used the first coal only.
         Assert.Contains("Coal x1", karve[0].Line);

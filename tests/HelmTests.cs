@@ -90,12 +90,17 @@ public class HelmTests
     [Fact]
     public void ReadoutShowsWhileEngagedOrPausedAndGoesWithThePilot()
     {
-        string[] s = Screens(HostRun.Once(Plot + "key N; wait 2; screen; helm; stow Coal 10; key H; wait 5; screen; key H; wait 2; screen; "
-            + "key N; click Cancel Route; key N; wait 2; screen"));
+        string output = HostRun.Once(Plot + "key N; wait 2; screen; helm; stow Coal 10; key H; wait 5; screen; key H; wait 2; screen; "
+            + "key N; click Cancel Route; key N; wait 2; screen; key N; click Map 0 220; wait 30; key N; key H; wait 5; key N; click Map 220 0; key N; wait 10; screen; look");
+        string[] s = Screens(output);
         Assert.DoesNotContain("Hafvisir:", s[0]);
         Assert.Matches(@"Text: Hafvisir: sailing — \d+ m left", s[1]);
         Assert.Matches(@"Text: Hafvisir: paused — \d+ m left", s[2]);
         Assert.DoesNotContain("Hafvisir:", s[3]);
+        // A new destination with no sea route drops the course while sailing, and the ship is brought to rest.
+        Assert.Contains("[Center] No sailable water near that spot", output);
+        Assert.DoesNotContain("Hafvisir:", s[4]);
+        Assert.Equal(0f, Ship(output).speed);
     }
 
     [Fact]
