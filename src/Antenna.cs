@@ -23,8 +23,8 @@ namespace Hafvisir
             {
                 // The ship's storage is checked at most once per second.
                 _nextCheck = Time.time + 1f;
-                Ship owned = player != null ? player.GetControlledShip() ?? player.GetStandingOnShip() : null;
-                Inventory hold = Autopilot.Hold(owned);
+                Ship ship = player != null ? player.GetControlledShip() ?? player.GetStandingOnShip() : null;
+                Inventory hold = Autopilot.Hold(ship);
                 _active = hold != null && hold.CountItems(Modules.AntennaName) > 0;
             }
             // Max keeps the antenna from shrinking the radius below the game's.

@@ -150,7 +150,7 @@ namespace Hafvisir
                 route.PointAt(along, out float x, out float z);
                 if (WorldNav.Grid.ClearAt(x, z) <= hull) tight += 8f;
             }
-            if (tight < BackMaxSeconds) return null;
+            if (tight < 16f) return null;
             return "Tight passage: " + UIKit.Distance(tight) + " of this route leaves little room for this ship";
         }
 
@@ -264,9 +264,8 @@ namespace Hafvisir
         public static Fuel PlanningFuel(Ship ship)
         {
             if (State == PilotState.Sailing && Burning != null && _burnLeft > 0f) return Burning;
-            ItemDrop.ItemData unused;
             // Falls back to the first known fuel so a route can be planned with an empty hold.
-            return Fuels.Next(Hold(ship), out unused) ?? Fuels.All[0];
+            return Fuels.Next(Hold(ship), out _) ?? Fuels.All[0];
         }
 
         public static bool EngineActive(Ship ship)
@@ -399,7 +398,7 @@ namespace Hafvisir
             }
 
             float room = Room(grid, pos, forward, hull, 70f);
-            float reverseRoom = Room(grid, pos, -forward, hull, GiveUpSeconds);
+            float reverseRoom = Room(grid, pos, -forward, hull, 50f);
             float halfBeam = ship.m_floatCollider != null ? ship.m_floatCollider.size.x * 0.5f : 2.5f;
             float halfLength = ship.m_floatCollider != null ? ship.m_floatCollider.size.z * 0.5f : hull - 3f;
 
@@ -494,12 +493,12 @@ namespace Hafvisir
 
             Ship.Speed slow = haveHelm ? Ship.Speed.Slow : Ship.Speed.Half;
             Ship.Speed want = Ship.Speed.Full;
-            if (Mathf.Abs(angle) > AssistMax || ahead < 36f || remaining < 90f || speed > approach * 1.15f)
+            if (Mathf.Abs(angle) > 30f || ahead < 36f || remaining < 90f || speed > approach * 1.15f)
                 want = Ship.Speed.Half;
-            bool underHull = clear >= 45f && room >= 55f;
-            // && binds tighter than ||. The large-angle test applies only when underHull is false,
+            bool openWater = clear >= 45f && room >= 55f;
+            // && binds tighter than ||. The large-angle test applies only when openWater is false,
             // but being under 40 m from the end or well over the approach speed always gives slow.
-            if (Mathf.Abs(angle) > 70f && !underHull || (remaining < 40f || speed > approach * 1.6f))
+            if (Mathf.Abs(angle) > 70f && !openWater || (remaining < 40f || speed > approach * 1.6f))
                 want = slow;
             if (ahead < hull + 4f)
             {
@@ -531,12 +530,12 @@ namespace Hafvisir
                 ship.m_body.AddForce(-forward * (Mathf.Min(speed - approach, 4f) * 0.9f * dt), ForceMode.VelocityChange);
             SoftHull(ship, pos, speed, hull, dt);
 
-            float barrels = Burning != null ? Burning.Power : 0f;
-            float stretch = want == Ship.Speed.Full ? 1f : want == Ship.Speed.Half ? 0.5f : 0f;
+            float power = Burning != null ? Burning.Power : 0f;
+            float throttle = want == Ship.Speed.Full ? 1f : want == Ship.Speed.Half ? 0.5f : 0f;
             // Only fuel with power above 1 adds thrust, and only at Full (whole surplus) or Half
             // (half). The thrust ramps at 1.5 per second, and only while the hull sits near the
             // water surface.
-            float surplus = speed < approach ? Mathf.Max(0f, barrels - 1f) * stretch : 0f;
+            float surplus = speed < approach ? Mathf.Max(0f, power - 1f) * throttle : 0f;
             _extraThrust = Mathf.MoveTowards(_extraThrust, surplus, dt * 1.5f);
             if (_extraThrust > 0.001f && pos.y < WorldNav.WaterLevel + 2f)
                 ship.m_body.AddForce(forward * (_extraThrust * ship.m_sailForceFactor * ship.m_body.mass),
@@ -1028,7 +1027,7 @@ namespace Hafvisir
             _zdoTimer = 1f;
             ZDO zdo = _ship.m_nview.GetZDO();
             if (zdo == null) return;
-            zdo.Set(StateKey, 2, false);
+            zdo.Set(StateKey, (int)PilotState.Sailing, false);
             zdo.Set(RemainingKey, remaining);
         }
 

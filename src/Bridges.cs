@@ -47,18 +47,18 @@ namespace Hafvisir
             foreach (Door door in BridgePass.Drawbridges)
             {
                 if (!IsDrawbridge(door)) continue;
-                // This is the same 160 as Reach; farther doors are not examined at all.
-                if ((door.transform.position - pos).sqrMagnitude > 160f * 160f) continue;
+                // Doors beyond Reach are not examined at all.
+                if ((door.transform.position - pos).sqrMagnitude > Reach * Reach) continue;
                 Bounds deck;
                 if (!Deck(door, out deck)) continue;
                 // A bridge raised by the helm whose deck is still moving counts
                 // as lying ahead while it is in front of the ship
-                bool wasUp = Heights.TryGetValue(door, out var prev) && Mathf.Abs(deck.size.y - prev) > 0.04f;
+                bool moving = Heights.TryGetValue(door, out var prev) && Mathf.Abs(deck.size.y - prev) > 0.04f;
                 Heights[door] = deck.size.y;
                 Vector3 off = door.transform.position - pos; off.y = 0f;
                 // A moving bridge worked by the helm and still in front sets Ahead to its
                 // straight-line distance less 4, never below zero. A bridge 10 away gives 6.
-                if (Raised.ContainsKey(door) && wasUp && Vector3.Dot(off, ship.transform.forward) > 0f)
+                if (Raised.ContainsKey(door) && moving && Vector3.Dot(off, ship.transform.forward) > 0f)
                     Ahead = Mathf.Min(Ahead, Mathf.Max(0f, off.magnitude - 4f));
                 if (!Lowered(deck)) continue;
                 // A route sample counts as a hit within half the beam plus 3 of the deck. The
@@ -89,7 +89,7 @@ namespace Hafvisir
             foreach (var entry in Raised)
             {
                 Door door = entry.Key;
-                if ((UnityEngine.Object)door == null) { Scratch.Add(door); continue; }
+                if (door == null) { Scratch.Add(door); continue; }
                 Vector3 off = door.transform.position - pos;
                 off.y = 0f;
                 float dist = off.magnitude;
