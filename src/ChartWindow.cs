@@ -670,7 +670,7 @@ internal static class ChartWindow
         _mapMaterial.SetFloat("_zoom", _zoom);
         // At zoom 0.08 this is 200 / 0.08 = 2500.
         _mapMaterial.SetFloat("_pixelSize", 200f / _zoom);
-        _mapMaterial.SetVector("_mapCenter", (Vector4)_center);
+        _mapMaterial.SetVector("_mapCenter", _center);
 
         Player player = Player.m_localPlayer;
         Ship ship = Autopilot.CurrentShip(player);
@@ -769,8 +769,6 @@ internal static class ChartWindow
         // The fuel the readout and the table below are planned on.
         Fuel fuel = Autopilot.PlanningFuel(ship);
 
-        string deck = "#FFA13C";
-
         bool routed = Autopilot.Route != null;
         float left = Autopilot.Remaining;
 
@@ -802,10 +800,10 @@ internal static class ChartWindow
             string place = string.IsNullOrEmpty(Autopilot.DestinationName)
                 ? "Marked spot" : Autopilot.DestinationName;
             // Remaining metres over cruise speed in m/s gives seconds: 3000 m at 5 m/s is 600 s.
-            text = $"<color={deck}>Destination</color><pos=45%>{place}\n"
-                 +  $"<color={deck}>Distance</color><pos=45%>{UIKit.Distance(left)}\n"
-                 +  $"<color={deck}>Travel time</color><pos=45%>{UIKit.Duration(left / fuel.Cruise)}\n"
-                 +  $"<color={deck}>Hafvisir</color><pos=45%>{StateText()}";
+            text = $"<color={UIKit.GoldHex}>Destination</color><pos=45%>{place}\n"
+                 +  $"<color={UIKit.GoldHex}>Distance</color><pos=45%>{UIKit.Distance(left)}\n"
+                 +  $"<color={UIKit.GoldHex}>Travel time</color><pos=45%>{UIKit.Duration(left / fuel.Cruise)}\n"
+                 +  $"<color={UIKit.GoldHex}>Hafvisir</color><pos=45%>{StateText()}";
         }
         if (_info.text != text) _info.text = text;
 
@@ -824,7 +822,7 @@ internal static class ChartWindow
             string label = f.DisplayName ?? f.Prefab;
 
             // The fuel the route is planned on gets the readout's colour.
-            if (f == fuel && aboard > 0) label = "<color=" + deck + ">" + label + "</color>";
+            if (f == fuel && aboard > 0) label = "<color=" + UIKit.GoldHex + ">" + label + "</color>";
 
             Set(FuelTexts[i], label);
             Set(FuelNeeded[i], routed ? needed.ToString() : "-");

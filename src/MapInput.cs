@@ -16,8 +16,8 @@ internal sealed class MapInput : MonoBehaviour, IPointerClickHandler, IDragHandl
 
 	public void OnDrag(PointerEventData e)
 	{
-		float s = transform.lossyScale.x;
-		ChartWindow.Pan(e.delta / (s > 0f ? s : 1f));
+		float scale = transform.lossyScale.x;
+		ChartWindow.Pan(e.delta / (scale > 0f ? scale : 1f));
 	}
 
 	public void OnScroll(PointerEventData e)

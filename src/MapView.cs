@@ -119,7 +119,7 @@ internal sealed class MapView
         // `_pixelSize` grows as the view narrows, so the map's own icons keep their size.
         _material.SetFloat("_zoom", _zoom);
         _material.SetFloat("_pixelSize", 200f / _zoom);
-        _material.SetVector("_mapCenter", (Vector4)Center);
+        _material.SetVector("_mapCenter", Center);
     }
 
     /// The routes are a graphic plotted against the view, so they are rebuilt every frame rather

@@ -51,21 +51,21 @@ internal static class Recolor
                     continue;
                 }
                 // A copy keeps the shared material used elsewhere untouched.
-                Material done = new Material(materials[i]);
-                Texture texture = done.HasProperty("_MainTex") ? done.GetTexture("_MainTex") : null;
+                Material copy = new Material(materials[i]);
+                Texture texture = copy.HasProperty("_MainTex") ? copy.GetTexture("_MainTex") : null;
                 if (texture != null)
                 {
-                    done.SetTexture("_MainTex", Whole(texture, tint));
+                    copy.SetTexture("_MainTex", Whole(texture, tint));
                 }
-                if (done.HasProperty("_Color"))
+                if (copy.HasProperty("_Color"))
                 {
-                    done.SetColor("_Color", Rehue(done.GetColor("_Color"), hue, saturation));
+                    copy.SetColor("_Color", Rehue(copy.GetColor("_Color"), hue, saturation));
                 }
-                if (done.HasProperty("_EmissionColor"))
+                if (copy.HasProperty("_EmissionColor"))
                 {
-                    done.SetColor("_EmissionColor", Rehue(done.GetColor("_EmissionColor"), hue, saturation));
+                    copy.SetColor("_EmissionColor", Rehue(copy.GetColor("_EmissionColor"), hue, saturation));
                 }
-                materials[i] = done;
+                materials[i] = copy;
             }
             // The materials array is a copy and takes effect only when assigned back.
             renderer.sharedMaterials = materials;

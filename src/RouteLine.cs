@@ -74,9 +74,9 @@ internal sealed class RouteLine : MaskableGraphic
 					p.y < bounds.yMin - 10f || p.y > bounds.yMax + 10f) continue;
 				// Stops short of the 65000-vertex limit of a UI mesh.
 				if (vh.currentVertCount > 60000) return;
-				var prev = p + d * 5f;
-				Quad(vh, prev, p - d * 3f + side * 6f, d * 1.6f, Chevron);
-				Quad(vh, prev, p - d * 3f - side * 6f, d * 1.6f, Chevron);
+				var tip = p + d * 5f;
+				Quad(vh, tip, p - d * 3f + side * 6f, d * 1.6f, Chevron);
+				Quad(vh, tip, p - d * 3f - side * 6f, d * 1.6f, Chevron);
 			}
 			cum += len;
 		}
