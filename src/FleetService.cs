@@ -108,8 +108,7 @@ namespace Hafvisir
                 while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, Scratch, ref cursor)) { }
                 foreach (ZDO zdo in Scratch)
                 {
-                    Action end;
-                    Inventory hold = Fleet.Hold(zdo, out end);
+                    Inventory hold = Fleet.Hold(zdo, out _);
                     if (Fleet.State(zdo) == VoyageState.Anchored)
                     {
                         Fleet.Write(zdo, z => z.Set(Fleet.StateKey, (int)VoyageState.None, false));
@@ -313,8 +312,8 @@ namespace Hafvisir
 
         private static void Publish()
         {
-            bool cockpit = FleetClient.Watching;
-            if (Subscribers.Count == 0 && !cockpit)
+            bool hostWatching = FleetClient.Watching;
+            if (Subscribers.Count == 0 && !hostWatching)
             {
                 return;
             }
@@ -334,7 +333,7 @@ namespace Hafvisir
                 Subscribers.Remove(peer);
             }
             // A host watching the fleet itself reads the same snapshot from its start.
-            if (cockpit)
+            if (hostWatching)
             {
                 pkg.SetPos(0);
                 FleetClient.Receive(pkg);
@@ -351,8 +350,7 @@ namespace Hafvisir
                 VoyageState state = Fleet.State(zdo);
                 Nav.Route route = Fleet.RouteOf(zdo);
                 float travelled = route != null ? Fleet.Travelled(zdo) : 0f;
-                Action end;
-                Inventory hold = Fleet.Hold(zdo, out end);
+                Inventory hold = Fleet.Hold(zdo, out _);
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
 
                 pkg.Write(zdo.m_uid);
@@ -373,12 +371,11 @@ namespace Hafvisir
                 pkg.Write(hold != null ? hold.NrOfItems() : 0);
                 WriteHold(pkg, hold);
 
-                ItemDrop.ItemData fuelSlot;
-                Fuel next = Fuels.Next(hold, out fuelSlot);
+                Fuel next = Fuels.Next(hold, out _);
                 pkg.Write(next != null ? Fuels.All.IndexOf(next) : -1);
-                bool moving = route != null && state != VoyageState.None;
-                pkg.Write(moving);
-                if (moving)
+                bool hasRoute = route != null && state != VoyageState.None;
+                pkg.Write(hasRoute);
+                if (hasRoute)
                 {
                     pkg.Write(Fleet.Encode(route));
                     pkg.Write(travelled);
@@ -507,7 +504,7 @@ namespace Hafvisir
                 }
                 Fuels.ResolveAll();
                 float possible = 0f;
-                float rateAt = 0f;
+                float speed = 0f;
                 bool regulated = Modules.Has(hold, "Fuel Regulator");
                 // The fuel spent, as runs of "fuel index:count" separated by semicolons.
                 string charge = "";
@@ -521,9 +518,9 @@ namespace Hafvisir
                     {
                         break;
                     }
-                    if (rateAt <= 0f)
+                    if (speed <= 0f)
                     {
-                        rateAt = Fleet.UnmannedSpeed(fuel, kind);
+                        speed = Fleet.UnmannedSpeed(fuel, kind);
                     }
                     hold.RemoveItem(data, 1);
                     possible += Fleet.MetresPerItem(fuel, kind, regulated);
@@ -559,7 +556,7 @@ namespace Hafvisir
 
                 z.Set(Fleet.RouteKey, Fleet.Encode(route));
                 z.Set(Fleet.DepartKey, (long)(Fleet.Now * 1000.0));
-                z.Set(Fleet.SpeedKey, rateAt);
+                z.Set(Fleet.SpeedKey, speed);
                 z.Set(Fleet.StopAtKey, target);
                 z.Set(Fleet.EndKey, (int)end);
                 z.Set(Fleet.DestNameKey, destination ?? "");

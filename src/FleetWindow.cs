@@ -257,12 +257,12 @@ static class FleetWindow
     static void BuildTable(RectTransform page)
     {
         _view = new MapView(page, MapX, MapY, MapW, MapH) { Clicked = MapClicked };
-        Image ship = Minimap.instance.m_largeShipMarker != null
+        Image shipMarker = Minimap.instance.m_largeShipMarker != null
             ? Minimap.instance.m_largeShipMarker.GetComponentInChildren<Image>(true) : null;
 
         // Every ship on the chart wears the game's own ship marker; the player pin is
         // only what it falls back to.
-        _shipSprite = ship != null ? ship.sprite : MapView.PinSprite(Minimap.PinType.Player);
+        _shipSprite = shipMarker != null ? shipMarker.sprite : MapView.PinSprite(Minimap.PinType.Player);
         _destMarker = _view.Marker("Destination", MapView.PinSprite(Minimap.PinType.Icon3), RowH, UIKit.Gold);
 
         TMP_Text hint = UIKit.Text(page, false, 14, TextAlignmentOptions.Left, new Color(1, 1, 1, 0.55f));

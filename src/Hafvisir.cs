@@ -214,8 +214,8 @@ namespace Hafvisir
             Hafvisir.Nav.Route route = RouteOf(zdo);
             if (route == null || WorldGenerator.instance == null || ObjectDB.instance == null) { return 0; }
             Action save;
-            Inventory nets = Hold(zdo, out save);
-            if (!Modules.Has(nets, "Fishing Nets")) { return 0; }
+            Inventory hold = Hold(zdo, out save);
+            if (!Modules.Has(hold, "Fishing Nets")) { return 0; }
 
             float every = Mathf.Max(50f, Plugin.MetresPerFish.Value);
             // The seed depends only on the ship and its departure time, so every call for one
@@ -228,8 +228,7 @@ namespace Hafvisir
             {
                 float x, z;
                 route.PointAt(d, out x, out z);
-                bool clogged;
-                if (Modules.Catch(nets, WorldGenerator.instance.GetBiome(new Vector3(x, 0f, z)), luck, out clogged)
+                if (Modules.Catch(hold, WorldGenerator.instance.GetBiome(new Vector3(x, 0f, z)), luck, out _)
                     != null) { caught++; }
             }
             if (caught > 0) { save(); }
@@ -373,17 +372,17 @@ namespace Hafvisir
             float d = Travelled(zdo);
             float x, z;
             route.PointAt(d, out x, out z);
-            float ahead, aheadZ;
+            float aheadX, aheadZ;
             // The heading looks 12 m ahead. At the very end the point ahead is the point itself,
             // so it looks 12 m back instead.
-            route.PointAt(Mathf.Min(route.Length, d + 12f), out ahead, out aheadZ);
+            route.PointAt(Mathf.Min(route.Length, d + 12f), out aheadX, out aheadZ);
             position = new Vector3(x, 0f, z);
-            heading = new Vector3(ahead - x, 0f, aheadZ - z);
+            heading = new Vector3(aheadX - x, 0f, aheadZ - z);
             if (heading.sqrMagnitude < 0.01f)
             {
-                float behind, behindZ;
-                route.PointAt(Mathf.Max(0f, d - 12f), out behind, out behindZ);
-                heading = new Vector3(x - behind, 0f, z - behindZ);
+                float behindX, behindZ;
+                route.PointAt(Mathf.Max(0f, d - 12f), out behindX, out behindZ);
+                heading = new Vector3(x - behindX, 0f, z - behindZ);
             }
             heading.Normalize();
             // A tolerance of one centimetre, so float rounding cannot keep a ship from finishing.
@@ -463,11 +462,11 @@ namespace Hafvisir
             if (!Moving(state)) { return; }
 
             GhostHull.Ensure(ship);
-            GhostHull buoyancy = ship.GetComponent<GhostHull>();
-            buoyancy.CrewSeconds = OnDeck(ship) ? buoyancy.CrewSeconds + Time.fixedDeltaTime : 0f;
+            GhostHull ghost = ship.GetComponent<GhostHull>();
+            ghost.CrewSeconds = OnDeck(ship) ? ghost.CrewSeconds + Time.fixedDeltaTime : 0f;
             // A player must stay on deck for more than a second before the voyage is cancelled, so
             // brief contact does not stop it.
-            if (buoyancy.CrewSeconds > 1f)
+            if (ghost.CrewSeconds > 1f)
             {
                 Cancel(zdo, "a player came aboard");
                 ship.m_speed = Ship.Speed.Stop;
@@ -704,7 +703,7 @@ namespace Hafvisir
                     int mask = (int)field.GetValue(field.IsStatic ? null : target);
                     if ((mask & (1 << vehicle)) != 0)
                     {
-                        field.SetValue(field.IsStatic ? (object)null : target, mask | (1 << layer));
+                        field.SetValue(field.IsStatic ? null : target, mask | (1 << layer));
                     }
                 }
                 else if (field.FieldType == typeof(LayerMask))
@@ -712,7 +711,7 @@ namespace Hafvisir
                     LayerMask mask = (LayerMask)field.GetValue(field.IsStatic ? null : target);
                     if ((mask.value & (1 << vehicle)) != 0)
                     {
-                        field.SetValue(field.IsStatic ? (object)null : target,
+                        field.SetValue(field.IsStatic ? null : target,
                             (LayerMask)(mask.value | (1 << layer)));
                     }
                 }
