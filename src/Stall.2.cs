@@ -34,9 +34,8 @@ internal sealed class Keeper : MonoBehaviour, Hoverable, Interactable
 
     private void Say(string text)
     {
-        // A line over his head for twenty seconds, seen from up to nine metres.
         if (Chat.instance == null) { return; }
-        // Twenty seconds on screen, seen from up to nine metres, 2.6 m above his origin.
+        // Nine seconds on screen, seen from up to twenty metres, 2.6 m above his origin.
         Chat.instance.SetNpcText(gameObject, Vector3.up * 2.6f, 20f, 9f, "", text, false);
     }
 
@@ -60,7 +59,7 @@ internal sealed class Keeper : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
     /// <summary>
-    /// One to mark the sale. Called by Shop the instant something is bought.
+    /// Marks the sale. Called by the KeeperSold patch the instant something is bought.
     /// </summary>
     public void Bought()
     {
@@ -257,7 +256,7 @@ internal sealed class HatFit : MonoBehaviour
     private Transform[] _bones;
     private bool _tried;
     private bool _seated;
-    private Quaternion _set;
+    private Quaternion _seat;
 
     /// <summary>Where the rim centre is, relative to the body, the last frame the hat followed it.</summary>
     internal static Vector3 LastTop;
@@ -269,10 +268,10 @@ internal sealed class HatFit : MonoBehaviour
 
         // The configured size is kept at 0.05 or more.
         float scale = Mathf.Max(0.05f, Plugin.HatSize.Value);
-        Vector3 parent = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
+        Vector3 parentScale = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
         // Dividing by the parent's world scale makes the hat's world size equal the configured
         // size. Under a 1.3 parent, size 1 gives a local scale of 0.769.
-        transform.localScale = new Vector3(scale / parent.x, scale / parent.y, scale / parent.z);
+        transform.localScale = new Vector3(scale / parentScale.x, scale / parentScale.y, scale / parentScale.z);
 
         Quaternion wear = Quaternion.Euler(Plugin.HatLean.Value, Plugin.HatTurn.Value, Plugin.HatRoll.Value);
 
@@ -331,10 +330,10 @@ internal sealed class HatFit : MonoBehaviour
             Vector3 top = (plane + Vector3.up).normalized;
             // The seat is kept relative to the ring's frame, so later frames carry it as the head
             // turns and bends.
-            _set = Quaternion.Inverse(frame) * Quaternion.LookRotation(Vector3.ProjectOnPlane(Body.forward, top).normalized, top);
+            _seat = Quaternion.Inverse(frame) * Quaternion.LookRotation(Vector3.ProjectOnPlane(Body.forward, top).normalized, top);
         }
 
-        Quaternion tilt = frame * _set;
+        Quaternion tilt = frame * _seat;
 
         // The side and back offsets are negated in the seat's frame, so positive values move the
         // hat opposite to the frame's +X and +Z.
@@ -422,9 +421,9 @@ internal sealed class HatFit : MonoBehaviour
     private static bool Nudge(ConfigEntry<float> entry, KeyCode more, KeyCode less, float step)
     {
         // Holding both keys of a pair cancels out, and nothing changes.
-        float now = (ZInput.GetKey(more, true) ? step : 0f) - (ZInput.GetKey(less, true) ? step : 0f);
-        if (now == 0f) { return false; }
-        entry.Value += now;
+        float change = (ZInput.GetKey(more, true) ? step : 0f) - (ZInput.GetKey(less, true) ? step : 0f);
+        if (change == 0f) { return false; }
+        entry.Value += change;
         return true;
     }
 

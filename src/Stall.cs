@@ -72,8 +72,8 @@ internal static class Stall
     private static void Build(ZNetScene scene)
     {
         // Take the real cartography table: its model and collider.
-        GameObject cloned = scene.GetPrefab("piece_cartographytable");
-        if (cloned == null)
+        GameObject original = scene.GetPrefab("piece_cartographytable");
+        if (original == null)
         {
             Plugin.Log.LogWarning("No cartography table to build the stall from");
             return;
@@ -88,7 +88,7 @@ internal static class Stall
         // even when Instantiate throws.
         bool wasForced = ZNetView.m_forceDisableInit;
         ZNetView.m_forceDisableInit = true;
-        try { _prefab = Object.Instantiate(cloned, _holder.transform); }
+        try { _prefab = Object.Instantiate(original, _holder.transform); }
         finally { ZNetView.m_forceDisableInit = wasForced; }
         // Register hashes this name, so it must stay PrefabName.
         _prefab.name = PrefabName;
