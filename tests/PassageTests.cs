@@ -24,7 +24,7 @@ public class PassageTests
 
     private static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
-    private static int Line(string output, string text) => output.IndexOf(text, StringComparison.Ordinal);
+    private static int IndexOf(string output, string text) => output.IndexOf(text, StringComparison.Ordinal);
 
     [Fact]
     public void DrawbridgeOnTheCourseIsRaisedAheadAndLoweredOnceThePassIsMade()
@@ -32,8 +32,8 @@ public class PassageTests
         // The deck spans the course (turned 90 degrees), so raised it stands clear beside the channel.
         string output = HostRun.Once("until Sea chart 120; spawn piece_drawbridge 40 160 90; " + Sail
             + "until was state 0 60; look; until was state 1 90; look");
-        int said = Line(output, "[Center] Hafvisir: raising the drawbridge");
-        int raised = Line(output, "Drawbridge at 40,160 worked by the helm (was state 0)");
+        int said = IndexOf(output, "[Center] Hafvisir: raising the drawbridge");
+        int raised = IndexOf(output, "Drawbridge at 40,160 worked by the helm (was state 0)");
         Assert.True(said >= 0 && raised > said, output);
         Assert.Single(Regex.Matches(output, "raising the drawbridge"));
         List<Vector3> at = Ships(output);
@@ -96,7 +96,7 @@ public class PassageTests
         for (int i = 0; i < count; i++)
         {
             int index = BitConverter.ToInt32(learned, 8 + 4 * i);
-            var cell = new Vector3((index % 2625 + 0.5f) * 8f - 10500f, 0f, (index / 2625 + 0.5f) * 8f - 10500f);
+            var cell = new Vector3((index % ChartFixture.Size + 0.5f) * ChartFixture.Cell - 10500f, 0f, (index / ChartFixture.Size + 0.5f) * ChartFixture.Cell - 10500f);
             if ((cell - rock).magnitude < 12f) byRock++;
             else if ((cell - leviathan).magnitude < 40f) byLeviathan++;
             else Assert.Fail("learned cell at " + cell);
