@@ -14,17 +14,12 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 right => new Vector2(1f, 0f);
 
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public Vector2 normalized { get { Vector2 v = this; v.Normalize(); return v; } }
 
     public void Normalize() { float m = magnitude; this = m > kEpsilon ? this / m : zero; }
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -58,8 +53,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 up => new Vector3(0f, 1f, 0f);
     public static Vector3 down => new Vector3(0f, -1f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
-    public static Vector3 back => new Vector3(0f, 0f, -1f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -74,7 +67,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
     {
@@ -134,15 +126,10 @@ public struct Vector4 : IEquatable<Vector4>
     public float x, y, z, w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
 
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
 
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
     public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 
@@ -187,7 +174,6 @@ public struct Quaternion : IEquatable<Quaternion>
             const double toDeg = 180.0 / Math.PI;
             return new Vector3(Wrap360(ex * toDeg), Wrap360(ey * toDeg), Wrap360(ez * toDeg));
         }
-        set { this = Euler(value); }
     }
 
     private static float Wrap360(double degrees)
@@ -219,8 +205,6 @@ public struct Quaternion : IEquatable<Quaternion>
         float s = (float)Math.Sin(h);
         return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
     }
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     // +Z turned to forward, +Y as near to upwards as it can be.
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -320,9 +304,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
     }
 
-    public static Matrix4x4 zero => new Matrix4x4();
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
     public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
 
     // Column by column, as in the engine: index = row + column * 4.
@@ -343,35 +324,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0f), new Vector4(u.x, u.y, u.z, 0f), new Vector4(f.x, f.y, f.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
     }
 
-    // The zero matrix where there is no inverse.
-    public Matrix4x4 inverse
-    {
-        get
-        {
-            // Gauss-Jordan elimination with partial pivoting, in double precision.
-            double[,] a = new double[4, 8];
-            for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = this[r, c]; a[r, 4 + r] = 1.0; }
-            for (int c = 0; c < 4; c++)
-            {
-                int p = c;
-                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                if (Math.Abs(a[p, c]) < 1e-12) return zero;
-                if (p != c) for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
-                double d = a[c, c];
-                for (int k = 0; k < 8; k++) a[c, k] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == c || a[r, c] == 0.0) continue;
-                    double f = a[r, c];
-                    for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
-                }
-            }
-            Matrix4x4 m = new Matrix4x4();
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = (float)a[r, 4 + c];
-            return m;
-        }
-    }
-
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
         Matrix4x4 m = new Matrix4x4();
@@ -380,12 +332,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
                 m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
         return m;
     }
-
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-        m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-        m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
     // Through the rotation, scale and translation only.
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
@@ -410,37 +356,28 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => (float)Math.Sin(f);
-    public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int value) => Math.Abs(value);
 
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) m = Min(m, v); return m; }
-    public static int Min(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (int v in values) m = Min(m, v); return m; }
 
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) m = Max(m, v); return m; }
-    public static int Max(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (int v in values) m = Max(m, v); return m; }
 
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
-    public static float Floor(float f) => (float)Math.Floor(f);
-    // Halves round to even, as in the engine: 2.5 gives 2, 3.5 gives 4.
-    public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+    // Halves round to even, as in the engine: 2.5 gives 2, 3.5 gives 4.
     public static int RoundToInt(float f) => (int)Math.Round(f);
     // 1 for zero too.
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -473,10 +410,6 @@ public struct Color : IEquatable<Color>
 
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
 
     public static Color Lerp(Color a, Color b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
@@ -563,9 +496,7 @@ public struct Rect : IEquatable<Rect>
     private float _x, _y, _width, _height;
 
     public Rect(float x, float y, float width, float height) { _x = x; _y = y; _width = width; _height = height; }
-    public Rect(Vector2 position, Vector2 size) { _x = position.x; _y = position.y; _width = size.x; _height = size.y; }
 
-    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
     public float x { get => _x; set => _x = value; }
     public float y { get => _y; set => _y = value; }
@@ -584,7 +515,6 @@ public struct Rect : IEquatable<Rect>
 
     // Minimum edges in, maximum edges out.
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains((Vector2)point);
 
     public static bool operator ==(Rect a, Rect b) => a.Equals(b);
     public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
@@ -610,9 +540,6 @@ public struct Bounds : IEquatable<Bounds>
     public void SetMinMax(Vector3 min, Vector3 max) { _extents = (max - min) * 0.5f; _center = min + _extents; }
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds._center - bounds._extents); Encapsulate(bounds._center + bounds._extents); }
-
-    // Inside or on the box.
-    public bool Contains(Vector3 point) => ClosestPoint(point).Equals(point);
 
     public bool Intersects(Bounds other)
     {
@@ -643,9 +570,6 @@ public static class Random
 
     // Both ends included.
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-    // max excluded; min when max is not above it.
-    public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? _source.Next(minInclusive, maxExclusive) : minInclusive;
 }
 
 internal static class MathText

@@ -100,7 +100,6 @@ namespace UnityEngine
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 GetPosition() => position;
 
         public void AddForce(Vector3 force, ForceMode mode)
         {

@@ -177,7 +177,6 @@ namespace UnityEngine.UI
         /// Vertices the last OnPopulateMesh made (the host's `screen` prints it).
         public int vertexCount { get; private set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => Canvas.Above(transform);
 
         public virtual Color color
         {

@@ -159,8 +159,6 @@ public class Terminal : MonoBehaviour
         public string[] Args;
         public string FullLine;
         public Terminal Context;
-        public int Length => Args.Length;
-        public string this[int i] => Args[i];
     }
 
     public class ConsoleCommand

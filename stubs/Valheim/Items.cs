@@ -76,7 +76,6 @@ public class Inventory
         m_height = h;
     }
 
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
@@ -173,12 +172,6 @@ public class Inventory
         if (!m_inventory.Remove(item)) return false;
         Changed();
         return true;
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
     }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => Stacks(name, quality).Sum(i => i.m_stack);

@@ -79,7 +79,6 @@ public class ZDO
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid) => m_owner = uid;
 
@@ -278,7 +277,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => m_functions.Add(name, Type.EmptyTypes, (s, a) => f(s));
@@ -410,9 +408,7 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
     public void SetPos(int pos) => m_stream.Position = pos;
-    public void Clear() => m_stream.SetLength(0);
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
