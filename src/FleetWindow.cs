@@ -229,7 +229,7 @@ static class FleetWindow
         frame.anchoredPosition = Vector2.zero;
         _root = frame.gameObject;
         UIKit.Panel(frame);
-        TMP_Text title = UIKit.Text(frame, true, RowH, TextAlignmentOptions.Center, UIKit.Gold);
+        TMP_Text title = UIKit.Text(frame, true, 30f, TextAlignmentOptions.Center, UIKit.Gold);
         UIKit.Place(title.rectTransform, 28, 16, 420, 40);
         title.alignment = TextAlignmentOptions.Left;
         title.text = "Your Fleet";
@@ -263,7 +263,7 @@ static class FleetWindow
         // Every ship on the chart wears the game's own ship marker; the player pin is
         // only what it falls back to.
         _shipSprite = shipMarker != null ? shipMarker.sprite : MapView.PinSprite(Minimap.PinType.Player);
-        _destMarker = _view.Marker("Destination", MapView.PinSprite(Minimap.PinType.Icon3), RowH, UIKit.Gold);
+        _destMarker = _view.Marker("Destination", MapView.PinSprite(Minimap.PinType.Icon3), 30f, UIKit.Gold);
 
         TMP_Text hint = UIKit.Text(page, false, 14, TextAlignmentOptions.Left, new Color(1, 1, 1, 0.55f));
         UIKit.Place(hint.rectTransform, MapX, MapY + MapH + 8, MapW, 20);
@@ -646,7 +646,7 @@ static class FleetWindow
         // hidden by the loop below.
         while (ShipMarkers.Count < ships.Count)
         {
-            RectTransform marker = _view.Marker("Ship", _shipSprite, RowH, Color.white);
+            RectTransform marker = _view.Marker("Ship", _shipSprite, 30f, Color.white);
             TMP_Text label = UIKit.Text(_view.Overlay, false, 14, TextAlignmentOptions.Top, UIKit.Parchment);
             label.rectTransform.anchorMin = label.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
             label.rectTransform.pivot = new Vector2(0.5f, 1f);
@@ -708,7 +708,7 @@ static class FleetWindow
         List<Harbor> harbors = HarborBook.All;
         while (HarborMarkers.Count < harbors.Count)
         {
-            RectTransform marker = _view.Marker("Harbor", MapView.HarborSprite(), RowH, Color.white);
+            RectTransform marker = _view.Marker("Harbor", MapView.HarborSprite(), 30f, Color.white);
             // Sibling index 1 puts the harbour marker near the back, so markers later in the order
             // draw over it.
             marker.SetSiblingIndex(1);
