@@ -694,7 +694,7 @@ namespace Hafvisir
             var container = ship.GetComponentInChildren<Container>();
             var inventory = container != null ? container.GetInventory() : null;
             // The distance is used up even when the nets are missing or the hold is open.
-            if (!Modules.Has(inventory, "Fishing Nets") || container.IsInUse() || WorldGenerator.instance == null) return;
+            if (!Modules.Has(inventory, Modules.NetsName) || container.IsInUse() || WorldGenerator.instance == null) return;
 
             bool noBait;
             GameObject caught = Modules.Catch(inventory, WorldGenerator.instance.GetBiome(pos), NetChance, out noBait);
@@ -728,7 +728,7 @@ namespace Hafvisir
                 case Ship.Speed.Back: rate = 0.3f; break;
             }
             if (Burning != null)
-                _burnLeft -= dt * rate / (Burning.Seconds * Modules.Stretch(Modules.Has(Hold(ship), "Fuel Regulator")));
+                _burnLeft -= dt * rate / (Burning.Seconds * Modules.Stretch(Modules.Has(Hold(ship), Modules.RegulatorName)));
             if (_burnLeft > 0f) return true;
 
             var container = ship.GetComponentInChildren<Container>();
@@ -933,9 +933,8 @@ namespace Hafvisir
                     if ((at - pos).sqrMagnitude > 250f * 250f) continue;
                     changed |= MarkDisc(at, 32f, cell, true);
                 }
-                foreach (IMonoUpdater updater in Ship.Instances)
+                foreach (Ship other in Ship.Instances)
                 {
-                    var other = (Ship)updater;
                     if (other == null || other == ship) continue;
                     Vector3 at = other.transform.position;
                     if ((at - pos).sqrMagnitude > 200f * 200f) continue;

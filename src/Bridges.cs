@@ -123,7 +123,7 @@ namespace Hafvisir
             return Utils.GetPrefabName(door.gameObject).ToLowerInvariant().Contains("drawbridge");
         }
 
-        // The moving deck piece is the hinged Rigidbody's lone collider.
+        // The moving deck piece hangs under the hinged Rigidbody.
         internal static bool Deck(Door door, out Bounds deck)
         {
             deck = default;

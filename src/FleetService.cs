@@ -505,7 +505,7 @@ namespace Hafvisir
                 Fuels.ResolveAll();
                 float possible = 0f;
                 float speed = 0f;
-                bool regulated = Modules.Has(hold, "Fuel Regulator");
+                bool regulated = Modules.Has(hold, Modules.RegulatorName);
                 // The fuel spent, as runs of "fuel index:count" separated by semicolons.
                 string charge = "";
                 int chargeAt = -1;

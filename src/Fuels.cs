@@ -26,7 +26,7 @@ namespace Hafvisir
         public static void SetShip(Ship ship)
         {
             if (ship != null) _shipKind = Utils.GetPrefabName(ship.gameObject);
-            Regulated = Modules.Has(Autopilot.Hold(ship), "Fuel Regulator");
+            Regulated = Modules.Has(Autopilot.Hold(ship), Modules.RegulatorName);
         }
 
         public static void Learn(Fuel fuel, float speed, float weight)

@@ -215,7 +215,7 @@ namespace Hafvisir
             if (route == null || WorldGenerator.instance == null || ObjectDB.instance == null) { return 0; }
             Action save;
             Inventory hold = Hold(zdo, out save);
-            if (!Modules.Has(hold, "Fishing Nets")) { return 0; }
+            if (!Modules.Has(hold, Modules.NetsName)) { return 0; }
 
             float every = Mathf.Max(50f, Plugin.MetresPerFish.Value);
             // The seed depends only on the ship and its departure time, so every call for one
@@ -261,7 +261,7 @@ namespace Hafvisir
                 if (parts.Length != 2 || !int.TryParse(parts[0], out index) || !int.TryParse(parts[1], out count)
                     || index < 0 || index >= Fuels.All.Count) { continue; }
                 Fuel fuel = Fuels.All[index];
-                float own = MetresPerItem(fuel, kind, Modules.Has(hold, "Fuel Regulator"));
+                float own = MetresPerItem(fuel, kind, Modules.Has(hold, Modules.RegulatorName));
                 int given = 0;
                 // Items are spent in charge order, and one comes back only if the metres covered
                 // before it already reach the distance sailed, so an item that was started is used
